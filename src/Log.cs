@@ -46,20 +46,19 @@ namespace PageFit
 		}
 
 		/// <summary>
-		/// Reads its flag from a different key and value name than the other constructor, so
-		/// enabling logging for PageFit alone does not enable it here.
+		/// Reads the same flag as the other constructor; bFirstEntry opens the run with a header.
 		/// </summary>
 		public Log(string sStep, bool bFirstEntry)
 		{
 			this.sStep = sStep;
 			try
 			{
-				RegistryKey rkUserSoft = Registry.CurrentUser.OpenSubKey("Software\\PelsaLin\\StartMenu Cleaner");
+				RegistryKey rkUserSoft = Registry.CurrentUser.OpenSubKey("Software\\PelsaLin\\PageFit");
 				if (rkUserSoft != null)
 				{
 					try
 					{
-						if (rkUserSoft.GetValue("log enabled").ToString() == "1")
+						if (rkUserSoft.GetValue("LogEnabled").ToString() == "1")
 						{
 							bWriteLog = true;
 						}
