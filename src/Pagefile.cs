@@ -201,11 +201,11 @@ namespace PageFit
 			{
 				if (sPartitions == "")
 				{
-					sPartitions = oDrive.Name.Substring(0, 3);
+					sPartitions = oDrive.Name;
 				}
 				else
 				{
-					sPartitions += ";" + oDrive.Name.Substring(0, 3);
+					sPartitions += ";" + oDrive.Name;
 				}
 			}
 
@@ -213,7 +213,7 @@ namespace PageFit
 			foreach (DriveInfo oDrive in DriveInfo.GetDrives())
 			{
 				// Root such as "C:\"; blocked entries are stored without the backslash, e.g. "D".
-				string sDrive = oDrive.Name.Substring(0, 3).ToUpper();
+				string sDrive = oDrive.Name.ToUpper();
 				/// 1. Local hard drive
 				if (oDrive.DriveType == DriveType.Fixed)
 				{
