@@ -61,7 +61,6 @@ namespace System.Management
 				for (int iLine = 1; iLine < asLines.Length; iLine++)
 				{
 					string[] asParts = asLines[iLine].Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-					if (asParts.Length < 4) continue;
 					ManagementObject oRow = new ManagementObject();
 					oRow.Add("Name", asParts[0]);
 					oRow.Add("PeakUsage", (uint)(ulong.Parse(asParts[3]) / 1024));
