@@ -212,7 +212,7 @@ namespace PageFit
 			// Drives available for page file
 			foreach (DriveInfo oDrive in DriveInfo.GetDrives())
 			{
-				// Root such as "C:\"; blocked entries are stored without the backslash, e.g. "D".
+				// Root such as "C:\"; blocked entries are stored as the bare letter, e.g. "D".
 				string sDrive = oDrive.Name.ToUpper();
 				/// 1. Local hard drive
 				if (oDrive.DriveType == DriveType.Fixed)
@@ -233,7 +233,7 @@ namespace PageFit
 						/// 3. blocked drive
 						foreach (string s in gsBlockedDrives)
 						{
-							if (sDrive == s + "\\")
+							if (sDrive == s + ":\\")
 							{
 								bOK = false;
 								break;
