@@ -21,15 +21,15 @@ namespace PageFit
 			string sResult = string.Empty;
 			foreach (ManagementObject oRow in oFound)
 			{
-				// An empty first value makes the next value be treated as first, so no leading
-				// separator appears.
+				// An empty or null first value makes the next value be treated as first, so no
+				// leading separator appears.
 				if (sResult == string.Empty)
 				{
-					sResult = oRow.GetPropertyValue(sField).ToString();
+					sResult = Convert.ToString(oRow.GetPropertyValue(sField));
 				}
 				else
 				{
-					sResult += sSep + oRow.GetPropertyValue(sField).ToString();
+					sResult += sSep + Convert.ToString(oRow.GetPropertyValue(sField));
 				}
 			}
 			if (sResult == string.Empty)
