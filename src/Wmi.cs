@@ -16,6 +16,8 @@ namespace PageFit
 			ManagementObjectCollection oFound = oSearch.Get();
 			if (oFound.Count == 0)
 			{
+				oFound.Dispose();
+				oSearch.Dispose();
 				return sDefault;
 			}
 			string sResult = string.Empty;
@@ -32,6 +34,8 @@ namespace PageFit
 					sResult += sSep + Convert.ToString(oRow.GetPropertyValue(sField));
 				}
 			}
+			oFound.Dispose();
+			oSearch.Dispose();
 			if (sResult == string.Empty)
 			{
 				return sDefault;
@@ -52,6 +56,8 @@ namespace PageFit
 			{
 				dResult += Convert.ToDouble(oRow.GetPropertyValue(sField));
 			}
+			oFound.Dispose();
+			oSearch.Dispose();
 			// A real total of zero is indistinguishable from no rows and also gives the default.
 			if (dResult == 0)
 			{

@@ -20,7 +20,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : IDisposable
 	{
 		ObjectQuery oQuery;
 
@@ -69,9 +69,16 @@ namespace System.Management
 			}
 			return new ManagementObjectCollection(loRows);
 		}
+
+		/// <summary>
+		/// Holds nothing to release: Get reads the rows whole.
+		/// </summary>
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObjectCollection : IEnumerable
+	public class ManagementObjectCollection : IEnumerable, IDisposable
 	{
 		List<ManagementObject> loRows;
 
@@ -88,6 +95,11 @@ namespace System.Management
 		public IEnumerator GetEnumerator()
 		{
 			return loRows.GetEnumerator();
+		}
+
+		public void Dispose()
+		{
+			loRows.Clear();
 		}
 	}
 
