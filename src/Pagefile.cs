@@ -143,11 +143,10 @@ namespace PageFit
 			string[] asDrives = new string[glsDrive.Count];
 			// Rounded up per drive, e.g. 1001 MB over two drives gives 501 each, 1002 in total.
 			double dSizeByPageFile = Math.Ceiling(dPagingSize / glsDrive.Count);
-			int iOne;
-			for (iOne = 0; iOne < glsDrive.Count; iOne++)
+			for (int iDrive = 0; iDrive < glsDrive.Count; iDrive++)
 			{
 				// Each entry is "path initial max" in MB; equal values fix the size.
-				asDrives[iOne] = glsDrive[iOne] + "pagefile.sys " + dSizeByPageFile + " " + dSizeByPageFile;
+				asDrives[iDrive] = glsDrive[iDrive] + "pagefile.sys " + dSizeByPageFile + " " + dSizeByPageFile;
 			}
 			// Writing under HKLM needs administrator rights; the value takes effect only after a
 			// restart.
