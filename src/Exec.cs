@@ -37,7 +37,6 @@ namespace PageFit
 			{
 				throw new Exception(sDllFile + " was not found");
 			}
-			string sSystemPath = Environment.SystemDirectory;
 			string sParams = "/u /s ";
 			if (sDllFile.IndexOf(" ") > -1)
 			{
